@@ -1,0 +1,23 @@
+using System;
+
+namespace Anvil.Net;
+
+public sealed class AnvilAttribute
+{
+    private readonly IntPtr _handle;
+
+    internal AnvilAttribute(IntPtr handle) => _handle = handle;
+
+    public string Key => Anvil.ReadString((buf, len) => Anvil.Attribute.GetKey(_handle, buf, len));
+
+    public string? Value
+    {
+        get
+        {
+            // Non-zero size means a value is present; zero is treated as an absent value and
+            // reported as null.
+            var ptr = Anvil.Attribute.GetValue(_handle, IntPtr.Zero, 0); // size query to check null
+            return ptr != 0 ? Anvil.ReadString((buf, len) => Anvil.Attribute.GetValue(_handle, buf, len)) : null;
+        }
+    }
+}
