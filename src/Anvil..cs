@@ -322,6 +322,23 @@ internal static class Anvil
     internal static string GetVersion()
         => Marshal.PtrToStringUTF8(_getVersion()) ?? string.Empty;
 
+    /// <summary>
+    /// Runs a native text accessor twice under the size-query convention: first with a zero buffer
+    /// for the UTF-8 length, then with a buffer one byte longer for the terminating NUL.
+    /// </summary>
+    internal static string ReadString(Func<IntPtr, nuint, nuint> read)
+    {
+        var length = read(IntPtr.Zero, 0);
+        if (length == 0) return string.Empty;
+        var buf = Marshal.AllocHGlobal(checked((nint)(length + 1)));
+        try
+        {
+            read(buf, length + 1);
+            return Marshal.PtrToStringUTF8(buf, checked((int)length));
+        }
+        finally { Marshal.FreeHGlobal(buf); }
+    }
+
     // ------------------------------------------------------------------ Document accessors ---
 
     internal static class Document
