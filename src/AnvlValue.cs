@@ -76,7 +76,7 @@ public sealed class AnvlValue
         return text == "true";
     }
 
-    /// <summary>Integer value (truncated); null if not numeric or unparsable.</summary>
+    /// <summary>Integer value (truncated); null if not numeric, unparsable or beyond the int range.</summary>
     public int? AsInt()
     {
         if (Type != AnvilValueType.Numeric)
@@ -85,12 +85,14 @@ public sealed class AnvlValue
         }
         string text = GetText();
         // Invariant culture keeps "1.5" parsing the same under any locale; a value such as 2.9
-        // truncates to 2 and -2.9 to -2.
+        // truncates to 2 and -2.9 to -2; a value such as three billion gives null, as a bare cast
+        // would clamp it to int.MaxValue.
         return double.TryParse(
             text,
             System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture,
             out double parsed)
+            && Math.Truncate(parsed) is >= int.MinValue and <= int.MaxValue
             ? (int)Math.Truncate(parsed)
             : null;
     }

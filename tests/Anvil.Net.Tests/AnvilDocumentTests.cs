@@ -16,7 +16,7 @@ public class AnvilDocumentTests
             host = "localhost";
             port = 8080;
             tags = [web, "api"];
-            origin = (2.9, -2.5e1);
+            origin = (2.9, -2.5e1, 3000000000);
             key = <deadbeef>;
             backup = null;
             enabled = true;
@@ -154,7 +154,7 @@ public class AnvilDocumentTests
         Assert.Throws<OverflowException>(() => tags[-1]);
 
         var origin = server["origin"]!;
-        Assert.Equal((2, -25), (origin[0]?.AsInt(), origin[1]?.AsInt()));
+        Assert.Equal((2, -25, (int?)null), (origin[0]?.AsInt(), origin[1]?.AsInt(), origin[2]?.AsInt()));
 
         var host = server["host"]!;
         Assert.Equal(0, host.Count);
