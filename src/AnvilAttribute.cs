@@ -16,8 +16,8 @@ public sealed class AnvilAttribute
         {
             // Non-zero size means a value is present; zero is treated as an absent value and
             // reported as null.
-            var ptr = Anvil.Attribute.GetValue(_handle, IntPtr.Zero, 0); // size query to check null
-            return ptr != 0 ? Anvil.ReadString((buf, len) => Anvil.Attribute.GetValue(_handle, buf, len)) : null;
+            var size = Anvil.Attribute.GetValue(_handle, IntPtr.Zero, 0); // size query to check null
+            return size != 0 ? Anvil.ReadString((buf, len) => Anvil.Attribute.GetValue(_handle, buf, len)) : null;
         }
     }
 }
