@@ -112,8 +112,8 @@ public sealed class AnvlValue
             return cached;
         }
         nint ptr = Anvil.Value.FindStatement(_handle, key);
-        var value = ptr == 0 ? null : new AnvlStatement(ptr);
-        _fieldCache[key] = value;
-        return value;
+        var statement = ptr == 0 ? null : new AnvlStatement(ptr);
+        _fieldCache[key] = statement;
+        return statement;
     }
 }
